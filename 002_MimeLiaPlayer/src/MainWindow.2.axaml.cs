@@ -360,4 +360,17 @@ public sealed partial class MainWindow : Window
         SetHotCueBButton.IsEnabled = enabled;
         RefreshHotCueControls();
     }
+
+    /// <summary>
+    /// The jump button shows the slot's cue time at the loaded recording's sample rate, and arms
+    /// only while a recording is loaded and the slot holds a cue.
+    /// </summary>
+    private void RefreshHotCueSlot(HotCueSlot slot, Button jumpButton, bool loaded)
+    {
+        // Without an engine both slots are clear (LoadRecording clears them before loading), so
+        // the label reads "--:--" and the placeholder rate is never divided by.
+        int sampleRate = _engine?.Manifest.SampleRate ?? 1;
+        jumpButton.Content = _hotCues.JumpLabel(slot, sampleRate);
+        jumpButton.IsEnabled = loaded && _hotCues[slot] is not null;
+    }
 }

@@ -189,6 +189,39 @@ public sealed unsafe partial class CoreAudioInputCapture : ICaptureSource, IDisp
     }
 
     /// <summary>
+    /// Installs <paramref name="handler"/>, registers the IO proc with the device and starts it.
+    /// Blocks then arrive on CoreAudio's audio thread until <see cref="StopCapture"/>.
+    /// </summary>
+    public void StartCapture(CaptureBlockHandler handler)
+    {
+        // The handler is in place before the device starts, so the first buffer already reaches it.
+        _handler = handler;
+        _selfHandle = GCHandle.Alloc(this);
+        nint procId;
+        int status = CoreAudioNative.CreateIoProcId(
+            _device,
+            (nint)(delegate* unmanaged<uint, CoreAudioNative.AudioTimeStamp*, void*, CoreAudioNative.AudioTimeStamp*, void*, CoreAudioNative.AudioTimeStamp*, void*, int>)&IoProc,
+            (void*)GCHandle.ToIntPtr(_selfHandle),
+            &procId);
+        if (status != 0)
+        {
+            _selfHandle.Free();
+            throw new InvalidOperationException($"IO proc registration failed with OSStatus {status}.");
+        }
+        _procId = procId;
+
+        status = CoreAudioNative.DeviceStart(_device, _procId);
+        if (status != 0)
+        {
+            // The proc never ran, so it can be unregistered and the handle released at once.
+            CoreAudioNative.DestroyIoProcId(_device, _procId);
+            _selfHandle.Free();
+            throw new InvalidOperationException($"Device start failed with OSStatus {status}.");
+        }
+        _started = true;
+    }
+
+    /// <summary>
     /// Stops the device and unregisters the IO proc. Because this waits for an in-flight IO-proc
     /// callback to finish, no audio callback is running once it returns. Safe to call when capture
     /// never started, and idempotent.
@@ -446,5 +479,84 @@ public sealed unsafe partial class CoreAudioInputCapture : ICaptureSource, IDisp
             // The string is read up to the first NUL in the buffer.
             return Marshal.PtrToStringUTF8((nint)bufferPointer) ?? "?";
         }
+    }
+
+    /// <summary>
+    /// Reads the device's input stream configuration: the channels of all its input buffers
+    /// together, and those of buffer 0, the only one the IO proc reads.
+    /// </summary>
+    private static (int InputChannels, int FirstBufferChannels) GetInputStreamLayout(uint device)
+    {
+        CoreAudioNative.PropertyAddress address = new()
+        {
+            Selector = CoreAudioNative.PropertyStreamConfiguration,
+            Scope = CoreAudioNative.ScopeInput,
+            Element = 0,
+        };
+        // The AudioBufferList grows with the stream count, so its size is asked for first.
+        uint dataSize;
+        int status = CoreAudioNative.GetPropertyDataSize(device, &address, 0, null, &dataSize);
+        if (status != 0)
+        {
+            throw new InvalidOperationException($"Input stream configuration size query failed with OSStatus {status}.");
+        }
+        byte[] buffer = new byte[dataSize];
+        fixed (byte* list = buffer)
+        {
+            status = CoreAudioNative.GetPropertyData(device, &address, 0, null, &dataSize, list);
+            if (status != 0)
+            {
+                throw new InvalidOperationException($"Input stream configuration query failed with OSStatus {status}.");
+            }
+
+            // Same layout the IO proc walks: mNumberBuffers @ 0, then 16-byte AudioBuffers from
+            // BufferListBuffersOffset. Only their channel counts are read; mData is empty here.
+            uint bufferCount = *(uint*)list;
+            CoreAudioNative.AudioBuffer* buffers = (CoreAudioNative.AudioBuffer*)(list + CoreAudioNative.BufferListBuffersOffset);
+            int inputChannels = 0;
+            for (uint i = 0; i < bufferCount; i++)
+            {
+                inputChannels += (int)buffers[i].NumberChannels;
+            }
+            // No buffers means no capturable channel, which OpenDefaultInput's index check rejects.
+            int firstBufferChannels = bufferCount > 0 ? (int)buffers[0].NumberChannels : 0;
+            return (inputChannels, firstBufferChannels);
+        }
+    }
+
+    /// <summary>
+    /// Latency in frames of the device's first input stream, the one carrying buffer 0.
+    /// </summary>
+    private static uint GetFirstInputStreamLatency(uint device)
+    {
+        CoreAudioNative.PropertyAddress address = new()
+        {
+            Selector = CoreAudioNative.PropertyStreams,
+            Scope = CoreAudioNative.ScopeInput,
+            Element = 0,
+        };
+        uint dataSize;
+        int status = CoreAudioNative.GetPropertyDataSize(device, &address, 0, null, &dataSize);
+        if (status != 0)
+        {
+            throw new InvalidOperationException($"Input streams size query failed with OSStatus {status}.");
+        }
+        // The slate offset counts this latency, so a device without an input stream cannot be
+        // opened rather than silently losing it.
+        if (dataSize < sizeof(uint))
+        {
+            throw new InvalidOperationException($"Input device {device} reports no input stream.");
+        }
+        uint[] streams = new uint[dataSize / sizeof(uint)];
+        fixed (uint* streamIds = streams)
+        {
+            status = CoreAudioNative.GetPropertyData(device, &address, 0, null, &dataSize, streamIds);
+        }
+        if (status != 0)
+        {
+            throw new InvalidOperationException($"Input streams query failed with OSStatus {status}.");
+        }
+        // A stream's latency is a property of the stream object itself, read in the global scope.
+        return CoreAudioNative.GetProperty<uint>(streams[0], CoreAudioNative.PropertyLatency, CoreAudioNative.ScopeGlobal);
     }
 }

@@ -54,6 +54,9 @@ internal static partial class CoreAudioNative
         uint objectId, PropertyAddress* address, uint qualifierSize, void* qualifier,
         uint size, void* data);
 
+    [LibraryImport(Lib, EntryPoint = "AudioDeviceCreateIOProcID")]
+    internal static unsafe partial int CreateIoProcId(uint device, nint ioProc, void* clientData, nint* outProcId);
+
     [LibraryImport(Lib, EntryPoint = "AudioDeviceStart")]
     internal static partial int DeviceStart(uint device, nint procId);
 

@@ -20,6 +20,14 @@ internal static partial class FlacNative
     // FLAC__MetadataType
     internal const int MetadataTypeApplication = 2;
 
+    // FLAC's stream layout: the "fLaC" marker, then 4-byte metadata block headers whose first byte
+    // holds the last-block flag and the block type; an APPLICATION block opens with a 4-byte id.
+    internal const int StreamMarkerSize = 4;
+    internal const int MetadataBlockHeaderSize = 4;
+    internal const byte MetadataLastFlagMask = 0x80;
+    internal const byte MetadataTypeMask = 0x7F;
+    internal const int MetadataApplicationIdSize = 4;
+
     /// <summary>
     /// Byte offset of the four ASCII id characters (<c>FLAC__byte id[4]</c>) in a
     /// <c>FLAC__StreamMetadata</c>.
@@ -62,6 +70,10 @@ internal static partial class FlacNative
     [LibraryImport(Lib, EntryPoint = "FLAC__stream_encoder_set_metadata")]
     internal static unsafe partial int StreamEncoderSetMetadata(nint encoder, nint* metadata, uint numBlocks);
 
+    /// <summary>Returns FLAC__StreamEncoderInitStatus, where 0 means OK.</summary>
+    [LibraryImport(Lib, EntryPoint = "FLAC__stream_encoder_init_file", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int StreamEncoderInitFile(nint encoder, string filename, nint progressCallback, nint clientData);
+
     [LibraryImport(Lib, EntryPoint = "FLAC__stream_encoder_process_interleaved")]
     internal static unsafe partial int StreamEncoderProcessInterleaved(nint encoder, int* buffer, uint samples);
 
@@ -76,6 +88,11 @@ internal static partial class FlacNative
 
     [LibraryImport(Lib, EntryPoint = "FLAC__stream_decoder_delete")]
     internal static partial void StreamDecoderDelete(nint decoder);
+
+    /// <summary>Returns FLAC__StreamDecoderInitStatus, where 0 means OK.</summary>
+    [LibraryImport(Lib, EntryPoint = "FLAC__stream_decoder_init_file", StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int StreamDecoderInitFile(
+        nint decoder, string filename, nint writeCallback, nint metadataCallback, nint errorCallback, nint clientData);
 
     [LibraryImport(Lib, EntryPoint = "FLAC__stream_decoder_process_until_end_of_metadata")]
     internal static partial int StreamDecoderProcessUntilEndOfMetadata(nint decoder);

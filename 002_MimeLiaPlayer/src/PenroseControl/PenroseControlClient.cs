@@ -27,7 +27,7 @@ internal sealed class PenroseControlClient : IDisposable
     private bool _disposed;
 
     public PenroseControlClient() : this(
-        new IPEndPoint(IPAddress.Broadcast, PenroseControlVocabulary.IntentPort),
+        new IPEndPoint(BroadcastAddress.Resolve(), PenroseControlVocabulary.IntentPort),
         new IPEndPoint(IPAddress.Any, PenroseControlVocabulary.FeedbackPort))
     {
     }

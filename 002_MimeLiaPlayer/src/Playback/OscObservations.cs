@@ -54,6 +54,17 @@ internal static class OscPacketFormat
         message(new RaveOscMessage(address, arguments));
     }
 
+    /// <summary>
+    /// Calls <paramref name="onNewAddress"/> for each message address in the packet, bundles
+    /// included, that <paramref name="seenAddresses"/> does not hold yet, and adds it there. The
+    /// packet is decoded in full, so a malformed one throws just as <see cref="Decode"/> does.
+    /// </summary>
+    public static void CollectAddresses(ReadOnlySpan<byte> packet, HashSet<string> seenAddresses, Action<string> onNewAddress) =>
+        Decode(packet, message =>
+        {
+            if (seenAddresses.Add(message.Address)) onNewAddress(message.Address);
+        });
+
     public static string FormatArguments(RaveOscMessage message)
     {
         var values = new StringBuilder();

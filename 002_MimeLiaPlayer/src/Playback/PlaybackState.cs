@@ -1,0 +1,9 @@
+namespace MimeLia.Player.Playback;
+
+public enum PlaybackState
+{
+    Stopped,
+    Playing,
+    Paused,
+    Faulted,
+}
