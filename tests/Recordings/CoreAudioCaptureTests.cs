@@ -13,8 +13,8 @@ public sealed class CoreAudioCaptureTests
     {
         DirectoryInfo folder = Directory.CreateTempSubdirectory("mimelia-capture-");
         string input = Path.Combine(folder.FullName, "input.f32");
-        File.WriteAllBytes(input, MemoryMarshal.AsBytes<float>(RecordingWriterTests.Samples(48_000, 96_000)).ToArray());
-        Environment.SetEnvironmentVariable("MIMELIA_COREAUDIO_INPUT", input);
+        File.WriteAllBytes(input, MemoryMarshal.AsBytes<float>(RecordingWriterTests.Samples(120_000, 48_000)).ToArray());
+        CoreAudioCollection.SetEnvironment("MIMELIA_COREAUDIO_INPUT", input);
         try
         {
             using CoreAudioInputCapture capture = CoreAudioInputCapture.OpenDefaultInput(0, 1);
@@ -26,19 +26,23 @@ public sealed class CoreAudioCaptureTests
                 SessionId = "session",
             });
 
+            // 2.5 s of silence, then the tone: the onset at 120000 keeps 2 s of pre-roll, so 24000
+            // frames are trimmed.
             writer.Start();
-            Thread.Sleep(1000);
+            Thread.Sleep(2800);
             writer.AppendOscPacket(OscPackets.Message("/rave/onair/bpm", 128f));
-            Thread.Sleep(1000);
+            Thread.Sleep(500);
             (RaveMetadata metadata, RecordingManifest manifest) = RecordingWriterTests.ReadBack(writer.Stop());
 
             Assert.Equal(capture.SampleRate, metadata.StreamInfo.SampleRate);
-            Assert.True(metadata.StreamInfo.TotalSamples > 0);
-            Assert.Equal((capture.SlateOffsetSamples, 1L), (manifest.SlateOffsetSamples, manifest.OscPacketCount));
+            Assert.True(metadata.StreamInfo.TotalSamples > 96_000);
+            Assert.Equal(
+                (capture.SlateOffsetSamples, 24_000L, 1L),
+                (manifest.SlateOffsetSamples, manifest.TrimOffsetSamples, manifest.OscPacketCount));
         }
         finally
         {
-            Environment.SetEnvironmentVariable("MIMELIA_COREAUDIO_INPUT", null);
+            CoreAudioCollection.SetEnvironment("MIMELIA_COREAUDIO_INPUT", null);
             folder.Delete(recursive: true);
         }
     }

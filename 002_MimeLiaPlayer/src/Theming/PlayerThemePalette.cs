@@ -15,6 +15,13 @@ internal sealed class PlayerThemePalette
     /// </summary>
     private const double SecondaryTextFade = 0.35;
 
+    /// <summary>
+    /// How far panels move from the background towards the text colour. A small lift keeps them
+    /// apart from both the background and the divider, which btop's selection colour does not in
+    /// every theme (nord's equals its divider).
+    /// </summary>
+    private const double ElevatedSurfaceLift = 0.06;
+
     private readonly IReadOnlyList<KeyValuePair<string, Color>> _brushColors;
 
     private PlayerThemePalette(IReadOnlyList<KeyValuePair<string, Color>> brushColors)
@@ -23,9 +30,9 @@ internal sealed class PlayerThemePalette
     }
 
     /// <summary>
-    /// Maps btop's roles onto the Player's: its background, selection, divider and text colours
-    /// for the surfaces and text, its highlight for energy, and its low/mid/high graph colours for
-    /// the bands, with mid doubling as fill and high as drop.
+    /// Maps btop's roles onto the Player's: its background, divider and text colours for the
+    /// surfaces and text, its highlight for energy, and its low/mid/high graph colours for the
+    /// bands, with mid doubling as fill and high as drop.
     /// </summary>
     public static PlayerThemePalette FromBtopTheme(BtopTheme theme)
     {
@@ -39,7 +46,7 @@ internal sealed class PlayerThemePalette
         return new PlayerThemePalette(
         [
             new("Player.Surface.BackgroundBrush", background),
-            new("Player.Surface.ElevatedBrush", theme["selected_bg"]),
+            new("Player.Surface.ElevatedBrush", Blend(background, text, ElevatedSurfaceLift)),
             new("Player.Surface.DividerBrush", theme["div_line"]),
             new("Player.Text.PrimaryBrush", text),
             new("Player.Text.SecondaryBrush", Blend(text, background, SecondaryTextFade)),
