@@ -49,6 +49,9 @@ public sealed class App : Application
             _penroseControlState,
             TogglePenroseControl));
         NativeMenu.SetMenu(this, applicationMenu);
+        // Only macOS shows an application menu; elsewhere the main window's menu bar carries it.
+        if (_mainWindow is not null && !OperatingSystem.IsMacOS())
+            NativeMenu.SetMenu(_mainWindow, applicationMenu);
     }
 
     private void SelectTheme(string themeName)
@@ -131,6 +134,7 @@ public sealed class App : Application
         window.InstallPenroseControlShortcut(TogglePenroseControl);
         window.Closed += OnMainWindowClosed;
         _mainWindow = window;
+        InstallApplicationMenu();
         return window;
     }
 

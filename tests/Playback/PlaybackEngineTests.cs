@@ -130,26 +130,8 @@ public sealed class PlaybackEngineTests : IDisposable
     /// <summary>Stereo 24-bit samples that differ between channels and from frame to frame.</summary>
     private static int[] Pcm() => Enumerable.Range(0, Frames * 2).Select(i => i * 7919 % 8_000_001 - 4_000_000).ToArray();
 
-    private string WriteRecording(params (long Sample, byte[] Packet)[] records)
-    {
-        using MemoryStream osc = new();
-        OscTrackWriter track = new(osc);
-        foreach ((long sample, byte[] packet) in records)
-        {
-            track.Append(sample, packet);
-        }
-        RecordingManifest manifest = new()
-        {
-            FormatVersion = 4, CreatedUtc = "2025-01-01T00:00:00Z", SampleRate = 48_000, Channels = 2,
-            BitsPerSample = 24, SlateOffsetSamples = 0, TrimOffsetSamples = 0, OscRateHz = 60, OscPort = Port,
-            AppVersion = "1.0.0", SessionId = "session", OscPacketCount = records.Length, Name = "", Notes = "",
-        };
-        string path = Path.Combine(_folder.FullName, "take.rave");
-        FlacFileEncoder.Encode(path, 48_000, 2, 24,
-            [(byte[])[(byte)RaveBlockKind.Manifest, .. manifest.ToJsonUtf8()], (byte[])[(byte)RaveBlockKind.OscTrack, .. osc.ToArray()]],
-            [Pcm()]);
-        return path;
-    }
+    private string WriteRecording(params (long Sample, byte[] Packet)[] records) =>
+        TestRecordings.Write(Path.Combine(_folder.FullName, "take.rave"), Port, Pcm(), records);
 
     private byte[] Receive()
     {

@@ -9,8 +9,9 @@ namespace MimeLia.Tests.Player;
 
 public sealed class PlayerThemeTests
 {
+    /// <summary>The Theme menu as this platform shows it: in the main window's menu bar.</summary>
     private static NativeMenuItem[] ThemeItems() =>
-        NativeMenu.GetMenu(Application.Current!)!.Items.OfType<NativeMenuItem>()
+        NativeMenu.GetMenu(PlayerTestApp.Desktop.MainWindow!)!.Items.OfType<NativeMenuItem>()
             .Single(item => item.Header == "Theme").Menu!.Items.OfType<NativeMenuItem>().ToArray();
 
     private static Color ResourceColor(string key) =>

@@ -1,20 +1,48 @@
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using MimeLia.Player;
-using MimeLia.Recordings;
 using Xunit;
 
 namespace MimeLia.Tests.Player;
 
-/// <summary>Opens a two-second recording through the CoreAudio stand-in's output device.</summary>
+/// <summary>
+/// The main window with a two-second recording loaded from the command line, played through the
+/// CoreAudio stand-in's output device.
+/// </summary>
 [Collection("CoreAudio")]
-public sealed class HotCueTests : IDisposable
+public sealed class LoadedRecordingTests : IDisposable
 {
     private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory("mimelia-cues-");
 
     public void Dispose() => _folder.Delete(recursive: true);
+
+    [AvaloniaFact]
+    public async Task StartOptionsSeekThenPauseAndCopyOscInfoNamesThePort()
+    {
+        var window = new MainWindow(PlayerStartupOptions.Parse([WriteRecording(), "--at", "50%", "--pause"]));
+        window.Show();
+        try
+        {
+            Assert.Equal(Math.Round(0.5 * (96_000 - 1)), window.PositionBar.Value);
+            Assert.Equal("cues.rave — 0:02, 48.0 kHz, OSC port 9, 0 packets", window.RecordingText.Text);
+            Thread.Sleep(50);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("Paused", window.StatusChipText.Text);
+            Assert.Equal("Play", window.PlayPauseButton.Content);
+
+            Click(window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Copy OSC info")));
+            Dispatcher.UIThread.RunJobs();
+            Assert.Contains("port 9;", await window.Clipboard!.TryGetTextAsync());
+        }
+        finally
+        {
+            window.Close();
+        }
+    }
 
     [AvaloniaFact]
     public void HotCueSetAtThePlayheadLabelsItsTimeAndJumpsBackToIt()
@@ -50,18 +78,6 @@ public sealed class HotCueTests : IDisposable
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    private string WriteRecording()
-    {
-        RecordingManifest manifest = new()
-        {
-            FormatVersion = 4, CreatedUtc = "2025-01-01T00:00:00Z", SampleRate = 48_000, Channels = 2,
-            BitsPerSample = 24, SlateOffsetSamples = 0, TrimOffsetSamples = 0, OscRateHz = 60, OscPort = 9,
-            AppVersion = "1.0.0", SessionId = "session", OscPacketCount = 0, Name = "", Notes = "",
-        };
-        string path = Path.Combine(_folder.FullName, "cues.rave");
-        FlacFileEncoder.Encode(path, 48_000, 2, 24,
-            [(byte[])[(byte)RaveBlockKind.Manifest, .. manifest.ToJsonUtf8()], (byte[])[(byte)RaveBlockKind.OscTrack]],
-            [new int[96_000 * 2]]);
-        return path;
-    }
+    private string WriteRecording() =>
+        TestRecordings.Write(Path.Combine(_folder.FullName, "cues.rave"), 9, new int[96_000 * 2]);
 }
