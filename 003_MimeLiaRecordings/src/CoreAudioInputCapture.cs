@@ -487,28 +487,10 @@ public sealed unsafe partial class CoreAudioInputCapture : ICaptureSource, IDisp
     /// </summary>
     private static (int InputChannels, int FirstBufferChannels) GetInputStreamLayout(uint device)
     {
-        CoreAudioNative.PropertyAddress address = new()
-        {
-            Selector = CoreAudioNative.PropertyStreamConfiguration,
-            Scope = CoreAudioNative.ScopeInput,
-            Element = 0,
-        };
         // The AudioBufferList grows with the stream count, so its size is asked for first.
-        uint dataSize;
-        int status = CoreAudioNative.GetPropertyDataSize(device, &address, 0, null, &dataSize);
-        if (status != 0)
-        {
-            throw new InvalidOperationException($"Input stream configuration size query failed with OSStatus {status}.");
-        }
-        byte[] buffer = new byte[dataSize];
+        byte[] buffer = GetInputPropertyBytes(device, CoreAudioNative.PropertyStreamConfiguration, "Input stream configuration");
         fixed (byte* list = buffer)
         {
-            status = CoreAudioNative.GetPropertyData(device, &address, 0, null, &dataSize, list);
-            if (status != 0)
-            {
-                throw new InvalidOperationException($"Input stream configuration query failed with OSStatus {status}.");
-            }
-
             // Same layout the IO proc walks: mNumberBuffers @ 0, then 16-byte AudioBuffers from
             // BufferListBuffersOffset. Only their channel counts are read; mData is empty here.
             uint bufferCount = *(uint*)list;
@@ -529,9 +511,27 @@ public sealed unsafe partial class CoreAudioInputCapture : ICaptureSource, IDisp
     /// </summary>
     private static uint GetFirstInputStreamLatency(uint device)
     {
+        byte[] streams = GetInputPropertyBytes(device, CoreAudioNative.PropertyStreams, "Input streams");
+        // The slate offset counts this latency, so a device without an input stream cannot be
+        // opened rather than silently losing it.
+        if (streams.Length < sizeof(uint))
+        {
+            throw new InvalidOperationException($"Input device {device} reports no input stream.");
+        }
+        // A stream's latency is a property of the stream object itself, read in the global scope.
+        return CoreAudioNative.GetProperty<uint>(
+            MemoryMarshal.Read<uint>(streams), CoreAudioNative.PropertyLatency, CoreAudioNative.ScopeGlobal);
+    }
+
+    /// <summary>
+    /// Reads a variable-size input-scope property of the device: its size first, then its bytes.
+    /// A nonzero OSStatus from either query throws, naming <paramref name="what"/>.
+    /// </summary>
+    private static byte[] GetInputPropertyBytes(uint device, uint selector, string what)
+    {
         CoreAudioNative.PropertyAddress address = new()
         {
-            Selector = CoreAudioNative.PropertyStreams,
+            Selector = selector,
             Scope = CoreAudioNative.ScopeInput,
             Element = 0,
         };
@@ -539,24 +539,17 @@ public sealed unsafe partial class CoreAudioInputCapture : ICaptureSource, IDisp
         int status = CoreAudioNative.GetPropertyDataSize(device, &address, 0, null, &dataSize);
         if (status != 0)
         {
-            throw new InvalidOperationException($"Input streams size query failed with OSStatus {status}.");
+            throw new InvalidOperationException($"{what} size query failed with OSStatus {status}.");
         }
-        // The slate offset counts this latency, so a device without an input stream cannot be
-        // opened rather than silently losing it.
-        if (dataSize < sizeof(uint))
+        byte[] data = new byte[dataSize];
+        fixed (byte* bytes = data)
         {
-            throw new InvalidOperationException($"Input device {device} reports no input stream.");
-        }
-        uint[] streams = new uint[dataSize / sizeof(uint)];
-        fixed (uint* streamIds = streams)
-        {
-            status = CoreAudioNative.GetPropertyData(device, &address, 0, null, &dataSize, streamIds);
+            status = CoreAudioNative.GetPropertyData(device, &address, 0, null, &dataSize, bytes);
         }
         if (status != 0)
         {
-            throw new InvalidOperationException($"Input streams query failed with OSStatus {status}.");
+            throw new InvalidOperationException($"{what} query failed with OSStatus {status}.");
         }
-        // A stream's latency is a property of the stream object itself, read in the global scope.
-        return CoreAudioNative.GetProperty<uint>(streams[0], CoreAudioNative.PropertyLatency, CoreAudioNative.ScopeGlobal);
+        return data;
     }
 }

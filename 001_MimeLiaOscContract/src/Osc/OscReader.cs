@@ -35,10 +35,10 @@ public ref struct OscReader
         if (offset < _message.Length && _message[offset] == (byte)',')
         {
             int tagStart = offset;
-            ReadPaddedString(_message, ref offset, "type-tag string");
+            ReadOnlySpan<byte> tagString = ReadPaddedString(_message, ref offset, "type-tag string");
             // The comma is skipped: the first tag sits right after it.
             _tagIndex = tagStart + 1;
-            _tagEnd = tagStart + _message[tagStart..].IndexOf((byte)0);
+            _tagEnd = tagStart + tagString.Length;
         }
         else
         {
