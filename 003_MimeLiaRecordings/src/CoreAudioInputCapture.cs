@@ -281,8 +281,8 @@ public sealed unsafe partial class CoreAudioInputCapture : ICaptureSource, IDisp
         // times read after the anchor.
         double hostSeconds = (CoreAudioNative.MachAbsoluteTime() - anchorHostTime) * _machTicksToSeconds;
         // Project forward with the rate scalar rather than by 1:1: the device's *actual* clock rate
-        // drifts from nominal.
-        return (long)(anchorSample + (hostSeconds * SampleRate * rateScalar) - _originSampleTime);
+        // drifts from nominal. The scalar is actual over nominal host ticks per sample, so it divides.
+        return (long)(anchorSample + (hostSeconds * SampleRate / rateScalar) - _originSampleTime);
     }
 
     /// <summary>

@@ -223,6 +223,12 @@ public sealed class RecordingWriter : IDisposable
         if (_started && !_stopped)
         {
             // No silent Stop(): tear down and leave the in-progress audio in the dot-hidden temps.
+            // Taking the OSC lock, as Stop does, fences in-flight appends before the streams close.
+            lock (_oscLock)
+            {
+                _stopped = true;
+            }
+
             _capture.StopCapture();
             _draining = false;
             _drainThread?.Join();
