@@ -407,17 +407,18 @@ public static class RaveOscFields
         /// </summary>
         public static bool TryGetByAddress(string address, out RaveOscFieldDescriptor descriptor)
         {
-            ReadOnlySpan<char> typed = address.AsSpan();
+            ReadOnlySpan<char> route = address.AsSpan();
             // The length check demands at least one name character and makes the two index reads
             // safe. Only single-digit device numbers match.
-            if (typed.Length > RaveOscAddresses.Player.RoutePrefix.Length + 2 &&
-                typed.StartsWith(RaveOscAddresses.Player.RoutePrefix.AsSpan(), StringComparison.Ordinal) &&
-                typed[RaveOscAddresses.Player.RoutePrefix.Length + 1] == '/' &&
-                typed[RaveOscAddresses.Player.RoutePrefix.Length] is >= '1' and <= '6')
+            if (route.Length > RaveOscAddresses.Player.RoutePrefix.Length + 2 &&
+                route.StartsWith(RaveOscAddresses.Player.RoutePrefix.AsSpan(), StringComparison.Ordinal) &&
+                route[RaveOscAddresses.Player.RoutePrefix.Length + 1] == '/' &&
+                route[RaveOscAddresses.Player.RoutePrefix.Length] is >= (char)('0' + RaveOscAddresses.Player.MinDeviceNumber)
+                    and <= (char)('0' + RaveOscAddresses.Player.MaxDeviceNumber))
             {
                 // Matches on the bare field name, so the lookup does not depend on the template
                 // strings.
-                ReadOnlySpan<char> name = typed.Slice(RaveOscAddresses.Player.RoutePrefix.Length + 2);
+                ReadOnlySpan<char> name = route.Slice(RaveOscAddresses.Player.RoutePrefix.Length + 2);
                 foreach (var field in All)
                 {
                     if (name.Equals(field.Name.AsSpan(), StringComparison.Ordinal))

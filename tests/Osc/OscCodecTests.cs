@@ -85,7 +85,7 @@ public sealed class OscCodecTests
             "unsupported tag" => [.. "/a\0\0,d\0\0"u8, 0, 0, 0, 0, 0, 0, 0, 0],
             "truncated argument" => OscPackets.Message("/a", 7)[..^2],
             "string without terminator" => OscPackets.Message("/a", "four")[..^4],
-            _ => [.. OscPackets.Bundle(OscPackets.Message("/a", 1))[..^4]],
+            _ => OscPackets.Bundle(OscPackets.Message("/a", 1))[..^4],
         };
 
         Assert.Throws<OscFormatException>(() => OscPacketFormat.Decode(packet, _ => { }));
