@@ -349,12 +349,12 @@ public sealed unsafe partial class CoreAudioInputCapture : ICaptureSource, IDisp
         // AudioBufferList layout is fixed across supported macOS releases: mNumberBuffers @ 0
         // (pad to 8), then AudioBuffer [ mNumberChannels, mDataByteSize, mData ].
         CoreAudioNative.AudioBuffer* buffer0 = (CoreAudioNative.AudioBuffer*)((byte*)inputData + CoreAudioNative.BufferListBuffersOffset);
-        int channels = (int)(*buffer0).NumberChannels;
+        int channels = (int)buffer0->NumberChannels;
         // Interleaved floats, so bytes / (channels * 4) gives frames. For example, 4096 bytes
         // across 2 channels is 512 frames.
-        int frames = (int)(*buffer0).DataByteSize / (channels * sizeof(float));
-        float* data = (*buffer0).Data;
-        double bufferSampleTime = (*inputTime).SampleTime;
+        int frames = (int)buffer0->DataByteSize / (channels * sizeof(float));
+        float* data = buffer0->Data;
+        double bufferSampleTime = inputTime->SampleTime;
 
         // A buffer rejected here advances no clock state. If audio resumes, the next buffer is
         // therefore logged as a gap.
@@ -404,8 +404,8 @@ public sealed unsafe partial class CoreAudioInputCapture : ICaptureSource, IDisp
         // The anchor is the buffer's first-frame time, not its end. SamplePositionNow extrapolates
         // from this point.
         _anchorSampleTime = bufferSampleTime;
-        _anchorHostTime = (*inputTime).HostTime;
-        _anchorRateScalar = (*inputTime).RateScalar;
+        _anchorHostTime = inputTime->HostTime;
+        _anchorRateScalar = inputTime->RateScalar;
         Interlocked.Increment(ref _anchorVersion);
 
         // Capture: select just the two operator-assigned channels and compact them into the

@@ -4,7 +4,7 @@ namespace MimeLia.Recordings;
 
 /// <summary>
 /// Writes a recording as FLAC, carrying the manifest and OSC track in RAVE
-/// APPLICATION metadata blocks (ADR 0002).
+/// APPLICATION metadata blocks.
 /// </summary>
 /// <remarks>
 /// The FLAC compression level is <see cref="CompressionLevel"/>.
@@ -104,13 +104,13 @@ public static class FlacFileEncoder
         }
         // Type 2 is APPLICATION in the FLAC block-type numbering. A null return means libFLAC
         // could not allocate the object.
-        nint block = FlacNative.MetadataObjectNew(2); // FLAC__METADATA_TYPE_APPLICATION
+        nint block = FlacNative.MetadataObjectNew(FlacNative.MetadataTypeApplication);
         if (block == 0)
         {
             throw new RecordingFormatException("libFLAC could not allocate an APPLICATION metadata object.");
         }
         RecordingFormat.ApplicationId.CopyTo(
-            new Span<byte>((byte*)block + 16, 4));
+            new Span<byte>((byte*)block + FlacNative.ApplicationIdOffset, FlacNative.MetadataApplicationIdSize));
 
         ReadOnlySpan<byte> payloadBytes = payload.Span;
         fixed (byte* bytes = payloadBytes)

@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace MimeLia.Recordings;
 
 /// <summary>
-/// Read side of the container's on-disk form (ADR 0002): parses a recording's metadata
+/// Read side of the container's on-disk form: parses a recording's metadata
 /// straight out of the file, and collects the RAVE APPLICATION block payloads without
 /// decoding any audio frames — works on recordings mid-capture as well as complete ones.
 /// </summary>

@@ -202,14 +202,14 @@ internal static class OnsetDetector
         ArgumentNullException.ThrowIfNull(interleavedStereo);
 
         // At 48000 Hz this gives 24000 frames of required silence and a 9600-frame confirm window.
-        long haloSamples = (long)(QuietHoldSeconds * sampleRate);
+        long quietHoldSamples = (long)(QuietHoldSeconds * sampleRate);
         long windowSamples = (long)(ConfirmWindowSeconds * sampleRate);
         var chunk = new byte[64 * 1024];
         int filled = 0;
 
         // Silence starts full, so a signal at the very start of the stream counts as following
         // silence.
-        long frame = 0, silence = haloSamples, candidate = -1;
+        long frame = 0, silence = quietHoldSamples, candidate = -1;
         bool leading = true;
 
         while (true) {
@@ -230,7 +230,7 @@ internal static class OnsetDetector
 
                 // Once enough silence has built up, a new candidate may start again after an
                 // abandoned one.
-                if (silence >= haloSamples) {
+                if (silence >= quietHoldSamples) {
                     leading = true;
                 }
                 if (leading && candidate < 0 && loud >= QuietThreshold) {

@@ -61,11 +61,11 @@ namespace MimeLia.Recordings
             {
                 throw new RecordingFormatException("Recording manifest JSON is null.");
             }
-            if (m.FormatVersion != 4)
+            if (m.FormatVersion != RecordingFormat.FormatVersion)
             {
                 throw new RecordingFormatException(
                     $"Recording format version {m.FormatVersion} is not supported; this build reads " +
-                    $"version {4} only and recordings are never migrated (ADR-0010).");
+                    $"version {RecordingFormat.FormatVersion} only and recordings are never migrated (ADR-0010).");
             }
             return m;
         }

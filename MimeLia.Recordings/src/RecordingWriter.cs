@@ -387,7 +387,7 @@ public sealed class RecordingWriter : IDisposable
         var blocks = BuildOscBlockPayloads(oscStream, trimFrames, out var oscPacketCount);
         var manifest = new RecordingManifest
         {
-            FormatVersion = 4,
+            FormatVersion = RecordingFormat.FormatVersion,
             CreatedUtc = createdUtc,
             SampleRate = sampleRate,
             Channels = 2,
@@ -407,13 +407,13 @@ public sealed class RecordingWriter : IDisposable
 
         var blockPayloads = new List<ReadOnlyMemory<byte>>();
         var manifestBlock = new byte[1 + manifestBytes.Length];
-        manifestBlock[0] = 0x01;
+        manifestBlock[0] = RecordingFormat.ManifestBlockKind;
         manifestBytes.CopyTo(manifestBlock.AsSpan(1));
         blockPayloads.Add(manifestBlock);
         blockPayloads.AddRange(blocks);
 
         // The final name has no leading dot, so the library scanner picks it up, unlike the temps.
-        var outputPath = Path.Combine(outputDirectory, $"recording-{stamp}-v{4}{".rave"}");
+        var outputPath = Path.Combine(outputDirectory, $"recording-{stamp}-v{RecordingFormat.FormatVersion}{RecordingFormat.FileExtension}");
         // Stamps have one-second resolution, so two stops in the same second with the same
         // directory collide here instead of overwriting.
         if (File.Exists(outputPath))
@@ -479,7 +479,7 @@ public sealed class RecordingWriter : IDisposable
         const long blockPayloadBudgetBytes = 16 * 1024 * 1024 - 8;
         var payloads = new List<ReadOnlyMemory<byte>>();
         var current = new MemoryStream();
-        current.WriteByte(0x02);
+        current.WriteByte(RecordingFormat.OscTrackBlockKind);
         var scratch = new MemoryStream();
         var scratchTrack = new OscTrackWriter(scratch);
         packetCount = 0;
@@ -502,7 +502,7 @@ public sealed class RecordingWriter : IDisposable
             {
                 payloads.Add(current.ToArray());
                 current = new MemoryStream();
-                current.WriteByte(0x02);
+                current.WriteByte(RecordingFormat.OscTrackBlockKind);
             }
 
             scratch.Position = 0;
