@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// An 8 ms interval is about 125 UI ticks a second.
     /// </summary>
-    private static readonly TimeSpan s_uiTickInterval = TimeSpan.FromMilliseconds(8L);
+    private static readonly TimeSpan s_uiTickInterval = TimeSpan.FromMilliseconds(8);
 
     private void SeekWithSync(long targetSample)
     {
@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         // The seek waits at most a quarter of a second for the engine to publish the new position.
         // For example, a Stopwatch.Frequency of 10,000,000 gives 2,500,000 ticks. The UI thread is
         // blocked for that long at worst.
-        long deadline = Stopwatch.GetTimestamp() + Stopwatch.Frequency / 4L;
+        long deadline = Stopwatch.GetTimestamp() + Stopwatch.Frequency / 4;
         while (engine.ReadRelocation().Generation == generation)
         {
             if (Stopwatch.GetTimestamp() >= deadline)
@@ -158,9 +158,8 @@ public sealed partial class MainWindow : Window
         BeatClockBeatText.Text = _oscShowcase.BeatDisplay;
 
         var state = _oscShowcase.CurrentMusicalState;
-        CurrentMusicalStateDrivenByText.Text = string.Create(
-            CultureInfo.InvariantCulture,
-            $"Driven by {"/rave/onair/phrase_state · /rave/onair/next_phrase_state · /rave/onair/energy_state · /rave/onair/next_energy_state · /rave/onair/drop_state · /rave/onair/fill_state · /rave/onair/loop_state · /rave/onair/timing_grid"}");
+        CurrentMusicalStateDrivenByText.Text =
+            "Driven by /rave/onair/phrase_state · /rave/onair/next_phrase_state · /rave/onair/energy_state · /rave/onair/next_energy_state · /rave/onair/drop_state · /rave/onair/fill_state · /rave/onair/loop_state · /rave/onair/timing_grid";
         CurrentPhraseText.Text = state.Phrase.CurrentDisplay;
         NextPhraseText.Text = NextRunLabel(state.Phrase);
         PhraseNextTimingText.Text = state.Phrase.NextTimingDisplay;

@@ -209,8 +209,8 @@ public sealed partial class MainWindow : Window
     {
         IClipboard? clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
         if (clipboard is null) return;
-        // With no recording loaded, port 7000 is copied instead.
-        var port = _engine?.Manifest.OscPort ?? 7000;
+        // With no recording loaded, the default broadcast port is copied instead.
+        var port = _engine?.Manifest.OscPort ?? RaveOscPorts.DefaultBroadcast;
         await clipboard.SetTextAsync(
             $"MimeLia Player OSC: listen for LAN UDP broadcast on port {port}; values are under /rave/*.");
     }

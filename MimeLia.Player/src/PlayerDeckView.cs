@@ -411,7 +411,7 @@ internal sealed class PlayerDeckView
         string text = string.Create(
             CultureInfo.InvariantCulture,
             $"{ordinal}. {phrase.Type}  {phrase.StartBeat}–{phrase.EndBeat}{marker}");
-        TextBlock row = new()
+        return new TextBlock
         {
             Text = text,
             FontFamily = _monitorFont,
@@ -419,7 +419,6 @@ internal sealed class PlayerDeckView
             Opacity = IdlePhraseOpacity,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        return row;
     }
 
     private TextBlock Label() => new()
@@ -529,7 +528,7 @@ internal sealed class PlayerDeckView
 
         // MaxWidth caps the card inside a wide star column. ClipToBounds keeps the content inside
         // the rounded corners.
-        Border card = new()
+        return new Border
         {
             MaxWidth = 560,
             Margin = new Thickness(6, 0),
@@ -540,16 +539,15 @@ internal sealed class PlayerDeckView
             ClipToBounds = true,
             Child = bodyHost,
         };
-        return card;
     }
 
     /// <summary>A caption above a numeric value.</summary>
     private StackPanel LabeledColumn(string caption, Control value)
     {
-        StackPanel board = new() { Spacing = 0 };
-        board.Children.Add(Caption(caption));
-        board.Children.Add(value);
-        return board;
+        StackPanel column = new() { Spacing = 0 };
+        column.Children.Add(Caption(caption));
+        column.Children.Add(value);
+        return column;
     }
 
     private TextBlock Caption(string text) => new()

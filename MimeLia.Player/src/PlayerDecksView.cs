@@ -2,6 +2,7 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using MimeLia.OscContract;
 using MimeLia.Player.Playback;
 using System;
 using System.Collections.Generic;
@@ -31,11 +32,11 @@ internal sealed class PlayerDecksView
 
         _host = host;
         // Six slots: slot 0 is player 1. Render requires exactly this many decks.
-        int slotCount = 6;
+        int slotCount = RaveOscAddresses.Player.MaxDeviceNumber - RaveOscAddresses.Player.MinDeviceNumber + 1;
         _deckViews = new PlayerDeckView[slotCount];
         for (int slot = 0; slot < slotCount; slot++)
         {
-            _deckViews[slot] = new PlayerDeckView(1 + slot, monitorFont);
+            _deckViews[slot] = new PlayerDeckView(RaveOscAddresses.Player.MinDeviceNumber + slot, monitorFont);
             // Cells start hidden in zero-width columns. Render reads this visibility as the
             // previous state, so the first frame widens each present cell's column.
             _deckViews[slot].Root.IsVisible = false;

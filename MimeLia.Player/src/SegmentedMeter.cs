@@ -85,8 +85,7 @@ internal sealed class SegmentedMeter : Control
 
         for (var i = 0; i < segments; i++)
         {
-            var fromBottom = i < lit;
-            var brush = fromBottom ? LitBrush : UnlitBrush;
+            var brush = i < lit ? LitBrush : UnlitBrush;
             // A null brush leaves a blank slot. Positions come from the index, so the remaining
             // segments keep their places.
             if (brush is null)

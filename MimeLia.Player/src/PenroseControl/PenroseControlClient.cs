@@ -214,11 +214,10 @@ internal sealed class PenroseControlClient : IDisposable
     {
         if (TryReadNumericFeedback(ref reader, out value))
         {
-            float current = value;
             // NaN and infinities were already rejected, so this only enforces the 0 through 1
             // range.
-            return current >= PenroseControlVocabulary.MinimumNormalizedValue
-                && current <= PenroseControlVocabulary.MaximumNormalizedValue;
+            return value >= PenroseControlVocabulary.MinimumNormalizedValue
+                && value <= PenroseControlVocabulary.MaximumNormalizedValue;
         }
 
         return false;

@@ -57,7 +57,9 @@ internal static class PenroseControlPresentation
 
     private static void ValidateNormalized(float normalizedValue)
     {
-        if (!float.IsFinite(normalizedValue) || normalizedValue is < 0.0f or > 1.0f)
+        if (!float.IsFinite(normalizedValue)
+            || normalizedValue is < PenroseControlVocabulary.MinimumNormalizedValue
+                or > PenroseControlVocabulary.MaximumNormalizedValue)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(normalizedValue),

@@ -25,7 +25,7 @@ internal sealed partial class PenroseControlWindow : Window
     /// <summary>
     /// 27 cells fill the markup's 9 × 3 UniformGrid. EffectLabels needs at least this many entries.
     /// </summary>
-    private const int EffectCellCount = 27;
+    private const int EffectCellCount = PenroseControlVocabulary.CellCount;
     private const string IndeterminateValue = "—";
 
     private static readonly TimeSpan s_feedbackRefreshInterval = TimeSpan.FromMilliseconds(50);
@@ -132,31 +132,31 @@ internal sealed partial class PenroseControlWindow : Window
         // These handlers are tunnelling, so the press is seen before the slider's own parts handle
         // it.
         BrightnessSlider.AddHandler(
-            Avalonia.Input.InputElement.PointerPressedEvent,
+            InputElement.PointerPressedEvent,
             OnBrightnessPointerPressed,
             RoutingStrategies.Tunnel);
         BrightnessSlider.AddHandler(
-            Avalonia.Input.InputElement.PointerReleasedEvent,
+            InputElement.PointerReleasedEvent,
             OnBrightnessPointerReleased,
             RoutingStrategies.Tunnel);
         // Capture loss clears the drag flag when no release arrives. Otherwise feedback would stay
         // blocked for this slider.
         BrightnessSlider.AddHandler(
-            Avalonia.Input.InputElement.PointerCaptureLostEvent,
+            InputElement.PointerCaptureLostEvent,
             OnBrightnessPointerCaptureLost,
             RoutingStrategies.Tunnel | RoutingStrategies.Bubble);
 
         EffectPeriodSlider.ValueChanged += OnEffectPeriodValueChanged;
         EffectPeriodSlider.AddHandler(
-            Avalonia.Input.InputElement.PointerPressedEvent,
+            InputElement.PointerPressedEvent,
             OnEffectPeriodPointerPressed,
             RoutingStrategies.Tunnel);
         EffectPeriodSlider.AddHandler(
-            Avalonia.Input.InputElement.PointerReleasedEvent,
+            InputElement.PointerReleasedEvent,
             OnEffectPeriodPointerReleased,
             RoutingStrategies.Tunnel);
         EffectPeriodSlider.AddHandler(
-            Avalonia.Input.InputElement.PointerCaptureLostEvent,
+            InputElement.PointerCaptureLostEvent,
             OnEffectPeriodPointerCaptureLost,
             RoutingStrategies.Tunnel | RoutingStrategies.Bubble);
     }

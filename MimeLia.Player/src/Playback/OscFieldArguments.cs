@@ -42,14 +42,14 @@ internal static class OscFieldArguments
         for (int index = 0; index < arguments.Count; index++)
         {
             // Past the header, argument i lines up with its place in the one listed tuple.
-            RaveOscArgumentDescriptor argument = index < headerLength
+            RaveOscArgumentDescriptor expectedArgument = index < headerLength
                 ? expected[index]
                 : expected[headerLength + (index - headerLength) % tupleLength];
-            if (arguments[index].Type != argument.Type)
+            if (arguments[index].Type != expectedArgument.Type)
             {
                 throw new OscFormatException(string.Create(
                     CultureInfo.InvariantCulture,
-                    $"{message.Address} argument {index + 1} ({argument.Name}) is {arguments[index].Type}, not {argument.Type}."));
+                    $"{message.Address} argument {index + 1} ({expectedArgument.Name}) is {arguments[index].Type}, not {expectedArgument.Type}."));
             }
         }
     }

@@ -32,17 +32,17 @@ internal static class OscPacketFormat
 {
     private static ReadOnlySpan<byte> BundleMarker => "#bundle\0"u8;
 
-    public static void Decode(ReadOnlySpan<byte> packet, Action<RaveOscMessage> message)
+    public static void Decode(ReadOnlySpan<byte> packet, Action<RaveOscMessage> onMessage)
     {
         // Bundles need at least 16 bytes, the 8-byte marker plus the 8-byte OSC time tag. Shorter
         // data that starts with the marker is parsed as a plain message.
-        if (packet.Length >= 16 && packet[..8].SequenceEqual(BundleMarker))
+        if (packet.Length >= 16 && packet[..BundleMarker.Length].SequenceEqual(BundleMarker))
         {
             var bundle = new OscBundleReader(packet);
             // Each element is decoded as a packet in its own right, so nested bundles recurse. If
             // a later element throws, earlier messages have already been delivered.
             while (bundle.HasMoreElements)
-                Decode(bundle.ReadNextElement(), message);
+                Decode(bundle.ReadNextElement(), onMessage);
 
             return;
         }
@@ -51,7 +51,7 @@ internal static class OscPacketFormat
         var address = Encoding.ASCII.GetString(reader.ReadAddress());
         var arguments = new List<RaveOscArgument>();
         while (reader.MoveNext()) arguments.Add(ReadContractArgument(ref reader));
-        message(new RaveOscMessage(address, arguments));
+        onMessage(new RaveOscMessage(address, arguments));
     }
 
     /// <summary>
